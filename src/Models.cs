@@ -83,7 +83,7 @@ public static class Models
         // the piece is built here and its prefab handed over directly.
         if (ZNetScene.instance != null && Ensure(entry, ZNetScene.instance.m_prefabs))
         {
-            host.AddPrefabs(ZNetScene.instance, entry.prefab);
+            host.AddPrefabs(ZNetScene.instance, new[] { entry.prefab });
         }
         // AddToHammer goes through every entry, and its Contains check keeps earlier pieces from
         // being added twice.
@@ -573,7 +573,7 @@ public static class Models
         {
             foreach (Entry entry in entries)
             {
-                if (Ensure(entry, __instance.m_prefabs)) entry.host.AddPrefabs(__instance, entry.prefab);
+                if (Ensure(entry, __instance.m_prefabs)) entry.host.AddPrefabs(__instance, new[] { entry.prefab });
                 else entry.host.Log.LogError("the vanilla iron was not found, " + entry.spec.Name + " is off");
             }
         }
