@@ -46,7 +46,7 @@ public class FieldGunPlugin : BaseUnityPlugin
         gun.Part(gun.Root, "fieldgun", Vector3.zero, Quaternion.identity);
         gun.Solid(gun.Root, new Vector3(0f, 0.55f, 0f), new Vector3(1.1f, 0.9f, 1f), Quaternion.identity);
         gun.Swivel = gun.Point(gun.Root, "swivel", new Vector3(0f, 0.55f, 0f));
-        gun.Barrel = gun.Point(gun.Swivel, "barrel", new Vector3(0f, 0.35f, -0.3f));
+        gun.Barrel = gun.Point(gun.Root, "barrel", new Vector3(0f, 0.9f, -0.3f));
         gun.Muzzle = gun.Point(gun.Barrel, "muzzle", new Vector3(0f, 0f, 1.15f));
         gun.Seat = gun.Point(gun.Root, "seat", new Vector3(0f, 0f, -1f));
         gun.GripsAt(gun.Root, new Vector3(0f, 0.55f, -0.6f), new Vector3(0.4f, 0.3f, 0.2f));

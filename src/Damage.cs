@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -24,7 +25,7 @@ namespace Gunworks
              gunner.IsPVPEnabled();
     }
 
-    public static void Strike(Player gunner, Collider collider, Vector3 point, Vector3 dir, RoundSpec spec)
+    public static void Strike(Player gunner, Collider collider, Vector3 point, Vector3 dir, RoundSpec spec, float? amount = null)
     {
       IDestructible hit = collider.GetComponentInParent<IDestructible>();
       if (hit == null)
@@ -46,13 +47,13 @@ namespace Gunworks
       HitData data = new();
       if (hit is Character)
       {
-        data.m_damage.m_pierce = spec.Damage();
+        data.m_damage.m_pierce = amount ?? spec.Damage();
       }
       else
       {
         // Trees, stones and ore only take damage from an equal or better pickaxe, so the round
         // is tagged with the best tier there is.
-        data.m_damage.m_damage = spec.Damage();
+        data.m_damage.m_damage = amount ?? spec.Damage();
         data.m_toolTier = AnyTier;
         data.m_itemWorldLevel = (byte)Game.m_worldLevel;
       }
@@ -66,6 +67,27 @@ namespace Gunworks
       data.m_hitCollider = collider;
       data.SetAttacker(gunner);
       hit.Damage(data);
+    }
+
+    // A shell's burst where it lands: every destructible within the radius that the rules allow
+    // takes the blast damage once.
+    public static void Blast(Player gunner, Vector3 point, Vector3 dir, RoundSpec spec)
+    {
+      Guns.BlastEffects?.Create(point, Quaternion.identity, null, 1f, -1, default(ZDOID));
+      if (gunner == null)
+      {
+        return;
+      }
+
+      HashSet<IDestructible> struck = new();
+      foreach (Collider collider in Physics.OverlapSphere(point, spec.BlastRadius, Gun.Mask))
+      {
+        IDestructible hit = collider.GetComponentInParent<IDestructible>();
+        if (hit != null && Hits(gunner, collider) && struck.Add(hit))
+        {
+          Strike(gunner, collider, point, dir, spec, spec.BlastDamage());
+        }
+      }
     }
 
     // Only your own buildings and decorations in the wild.

@@ -87,11 +87,12 @@ internal sealed class Flight
 
         foreach (RaycastHit hit in hits.OrderBy(h => h.distance))
         {
-            // The gun, the gunner (or the local player when no gunner is set) and colliders that
-            // Damage.Hits rejects are flown through.
+            // The gun, the gunner (or the local player when no gunner is set), colliders that
+            // Damage.Hits rejects and vehicles that do not stop rounds are flown through.
             if (hit.collider.transform.IsChildOf(gun)) continue;
             if (trigger != null && hit.collider.transform.IsChildOf(trigger)) continue;
             if (round.gunner != null && !Damage.Hits(round.gunner, hit.collider)) continue;
+            if (hit.collider.GetComponentInParent<Vehicle>() is Vehicle vehicle && !vehicle.StopsRounds) continue;
             found = hit;
             return true;
         }
@@ -108,6 +109,7 @@ internal sealed class Flight
             Damage.Strike(round.gunner, hit.collider, hit.point, round.velocity.normalized, spec);
         }
         Guns.HitEffects?.Create(hit.point, Quaternion.LookRotation(hit.normal), null, 1f, -1, default(ZDOID));
+        if (spec.BlastRadius > 0f) Damage.Blast(round.gunner, hit.point, round.velocity.normalized, spec);
         Stop(round);
     }
 

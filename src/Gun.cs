@@ -67,8 +67,8 @@ public class Gun : MonoBehaviour, IDoodadController
 
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        m_body = GetComponent<Rigidbody>();
+        m_nview = GetComponentInParent<ZNetView>();
+        m_body = GetComponentInParent<Rigidbody>();
         m_feed = GetComponentInChildren<Feed>(true);
         m_extras = GetComponents<IGunExtra>();
 
@@ -553,9 +553,10 @@ public class Gun : MonoBehaviour, IDoodadController
         {
             // Voices are used in turn so overlapping shots do not cut each other off.
             AudioSource voice = m_voices[m_voice++ % m_voices.Length];
-            voice.pitch = UnityEngine.Random.Range(0.93f, 1.04f);
+            voice.pitch = UnityEngine.Random.Range(0.93f, 1.04f) * m_spec.Sounds.Pitch;
             voice.Play();
         }
+        if (m_spec.Round.MuzzleBlast) Guns.BlastEffects?.Create(m_muzzle.position, m_muzzle.rotation, null, 1f, -1, default(ZDOID));
     }
 
     private void ShowHeat(float heat)

@@ -113,7 +113,7 @@ namespace Gunworks
             }
         }
 
-        /// <summary>called when the mod is turned off</summary>
+        /// <summary>called when the mod is turned off, by the plugin when it is destroyed</summary>
         public static void Stop()
         {
             // A manned gun is let go before its pieces are removed.

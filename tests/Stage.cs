@@ -19,6 +19,7 @@ public static class Stage
     public static Player Begin(bool client = false)
     {
         World.Client = client;
+        UnityEngine.Random.InitState(7);
         if (ConfigPath == null)
         {
             Console.SetOut(log);

@@ -320,12 +320,12 @@ public class HitData
         DamageModifier.Weak => 1.5f, DamageModifier.VeryWeak => 2f, _ => 1f
     };
 
-    /// <summary>The damage this hit deals to a thing with these modifiers, chop and pickaxe only from the tool tier up.</summary>
+    /// <summary>The damage this hit deals to a thing with these modifiers, none below its tool tier.</summary>
     public float Taken(DamageModifiers mods, int minToolTier)
     {
-        bool tool = m_toolTier >= minToolTier;
+        if (m_toolTier < minToolTier) return 0f;
         return m_damage.m_damage + m_damage.m_blunt * Factor(mods.m_blunt) + m_damage.m_slash * Factor(mods.m_slash)
-            + m_damage.m_pierce * Factor(mods.m_pierce) + (tool ? m_damage.m_chop * Factor(mods.m_chop) + m_damage.m_pickaxe * Factor(mods.m_pickaxe) : 0f)
+            + m_damage.m_pierce * Factor(mods.m_pierce) + m_damage.m_chop * Factor(mods.m_chop) + m_damage.m_pickaxe * Factor(mods.m_pickaxe)
             + m_damage.m_fire * Factor(mods.m_fire) + m_damage.m_frost * Factor(mods.m_frost) + m_damage.m_lightning * Factor(mods.m_lightning)
             + m_damage.m_poison * Factor(mods.m_poison) + m_damage.m_spirit * Factor(mods.m_spirit);
     }

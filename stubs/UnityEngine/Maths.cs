@@ -388,6 +388,7 @@ public struct Bounds
         center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f;
     }
 
+    public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     public bool Contains(Vector3 p)
     {
         Vector3 lo = min, hi = max;

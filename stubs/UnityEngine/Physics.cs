@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine;
 
@@ -385,6 +386,12 @@ public static class Physics
                     if (c.enabled && c.Cast(origin, dir, maxDistance, out RaycastHit hit)) hits.Add(hit);
         return hits.ToArray();
     }
+
+    /// <summary>The enabled colliders on the masked layers whose bounds come within radius of the point.</summary>
+    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
+        Frames.Live.Where(go => go.activeInHierarchy && (layerMask & (1 << go.layer)) != 0)
+            .SelectMany(go => go.GetComponents<Collider>())
+            .Where(c => c.enabled && !(c is TerrainCollider) && (c.bounds.ClosestPoint(position) - position).magnitude <= radius).ToArray();
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
     {
