@@ -64,6 +64,8 @@ public static class Kit
 
     public static GameObject Live(string name) => Frames.Live.FirstOrDefault(go => go.name == name);
 
+    public static void Near(Vector3 expected, Vector3 actual) => Xunit.Assert.True(Vector3.Distance(expected, actual) < 0.001f, expected + " != " + actual);
+
     public static string Plain(string text) => Regex.Replace(text, "<[^>]+>", "");
 
     public static GameObject Thing<T>(string name, Vector3 at, string layer, Vector3 size) where T : Component
