@@ -38,7 +38,7 @@ public static class Kit
     }
 
     public static GameObject Part(GameObject root, string name) =>
-        root.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
+        root.GetComponentsInChildren<Transform>(true).First(t => t.name.ToLowerInvariant() == name.ToLowerInvariant()).gameObject;
 
     /// <summary>Mans the gun, with rounds loaded through its slot.</summary>
     public static Gun Man(Player player, GameObject gun, int items = 1)

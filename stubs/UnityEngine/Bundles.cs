@@ -49,6 +49,7 @@ namespace UnityEngine
             var bundle = new AssetBundle { name = "AssetBundle" };
             bundle.holder = new GameObject("AssetBundle holder");
             bundle.holder.SetActive(false);
+            DontDestroyOnLoad(bundle.holder);
             for (int count = reader.ReadInt32(); count > 0; count--) bundle.prefabs.Add(ReadNode(reader, bundle.holder.transform));
             return bundle;
         }
