@@ -48,7 +48,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
     public double GetTimeSeconds() => m_netTime;
-    public long GetUID() => m_uid;
 }
 
 public struct ZDOID
@@ -103,7 +102,6 @@ public class ZPackage
     public void Write(bool value) => writer.Write(value);
     public void Write(string value) => writer.Write(value);
     public int ReadInt() => reader.ReadInt32();
-    public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
     public double ReadDouble() => reader.ReadDouble();
     public bool ReadBool() => reader.ReadBoolean();
@@ -134,7 +132,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, a) => f(s, (T)a[0]);
-    public void Unregister(string name) => m_functions.Remove(name);
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 

@@ -11,7 +11,6 @@ public struct Vector2
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new Vector2(0, 0);
-    public static Vector2 one => new Vector2(1, 1);
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
@@ -34,7 +33,6 @@ public struct Vector3
     public static Vector3 forward => new Vector3(0, 0, 1);
     public static Vector3 back => new Vector3(0, 0, -1);
     public static Vector3 right => new Vector3(1, 0, 0);
-    public static Vector3 left => new Vector3(-1, 0, 0);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -48,7 +46,6 @@ public struct Vector3
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
 
     public static float Angle(Vector3 from, Vector3 to)
     {
@@ -166,13 +163,6 @@ public struct Quaternion
         return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
     }
 
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        float s = Dot(a, b) < 0 ? -t : t, u = 1 - t;
-        return Normalize(new Quaternion(a.x * u + b.x * s, a.y * u + b.y * s, a.z * u + b.z * s, a.w * u + b.w * s));
-    }
-
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
     static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
@@ -241,12 +231,6 @@ public struct Matrix4x4
 
     public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(this[0, 3], this[1, 3], this[2, 3]);
 
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float w = this[3, 0] * p.x + this[3, 1] * p.y + this[3, 2] * p.z + this[3, 3];
-        return MultiplyPoint3x4(p) / w;
-    }
-
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
     {
         var m = new Matrix4x4();
@@ -292,22 +276,14 @@ public static class Mathf
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
     public static readonly float Epsilon = float.Epsilon;
-    public const float Infinity = float.PositiveInfinity;
 
     public static float Abs(float f) => MathF.Abs(f);
     public static float Asin(float f) => MathF.Asin(f);
-    public static float Acos(float f) => MathF.Acos(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sin(float f) => MathF.Sin(f);
-    public static float Cos(float f) => MathF.Cos(f);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
-    public static float Pow(float f, float p) => MathF.Pow(f, p);
-    public static float Exp(float p) => MathF.Exp(p);
     public static float Floor(float f) => MathF.Floor(f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static float Round(float f) => MathF.Round(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Sign(float f) => f >= 0 ? 1 : -1;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
@@ -317,9 +293,7 @@ public static class Mathf
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0, 1);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0, length);
-    public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1E-06f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8);
 
     public static float MoveTowards(float current, float target, float maxDelta) =>
         MathF.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
@@ -345,12 +319,8 @@ public struct Color
     public static Color white => new Color(1, 1, 1);
     public static Color black => new Color(0, 0, 0);
     public static Color red => new Color(1, 0, 0);
-    public static Color green => new Color(0, 1, 0);
-    public static Color blue => new Color(0, 0, 1);
-    public static Color clear => new Color(0, 0, 0, 0);
     public static Color magenta => new Color(1, 0, 1);
     public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-    public static Color yellow => new Color(1, 0.92156863f, 0.015686275f);
     public static Color Lerp(Color a, Color b, float t)
     {
         t = Mathf.Clamp01(t);
@@ -382,18 +352,7 @@ public struct Bounds
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
 
-    public void Encapsulate(Vector3 point)
-    {
-        Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
-        center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f;
-    }
-
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
-    public bool Contains(Vector3 p)
-    {
-        Vector3 lo = min, hi = max;
-        return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-    }
 }
 
 public static class Random

@@ -253,7 +253,6 @@ public class Rigidbody : Component
     public Quaternion rotation => transform.rotation;
     public void MovePosition(Vector3 position) => m_movePosition = position;
     public void MoveRotation(Quaternion rotation) => m_moveRotation = rotation;
-    public void AddForce(Vector3 force) => linearVelocity += force / mass;
 
     internal void ApplyMoves()
     {
@@ -331,7 +330,6 @@ public class Collision
     public Collider collider { get; }
     public Rigidbody rigidbody => collider.attachedRigidbody;
     public GameObject gameObject => collider.gameObject;
-    public int contactCount => m_contacts.Length;
     public ContactPoint GetContact(int index) => m_contacts[index];
 }
 
@@ -357,7 +355,6 @@ public struct LayerMask
     public static implicit operator int(LayerMask mask) => mask.value;
     public static implicit operator LayerMask(int value) => new LayerMask { value = value };
     public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
 
     public static int GetMask(params string[] layerNames)
     {

@@ -41,7 +41,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])n.Clone(); set => n = (Vector3[])value.Clone(); }
         // Tangent directions only: the maths stand-ins have no Vector4 for Unity's handedness.
         public Vector3[] tangents { get => (Vector3[])t.Clone(); set => t = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])(uvs[0] ?? new Vector2[0]).Clone(); set => uvs[0] = (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])c.Clone(); set => c = (Color[])value.Clone(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = (BoneWeight[])value.Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])binds.Clone(); set => binds = (Matrix4x4[])value.Clone(); }
@@ -168,8 +167,6 @@ namespace UnityEngine
         Shader(string name, params string[] properties) { this.name = name; this.properties = properties; }
 
         public static Shader Find(string name) => known.TryGetValue(name, out var s) ? s : null;
-        public int GetPropertyCount() => properties.Length;
-        public string GetPropertyName(int index) => properties[index];
         public int FindPropertyIndex(string name) => Array.IndexOf(properties, name);
     }
 
@@ -202,7 +199,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
@@ -229,7 +225,6 @@ namespace UnityEngine
 
         public void Reinitialize(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => isReadable &= !makeNoLongerReadable;
     }

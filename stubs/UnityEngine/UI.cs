@@ -43,7 +43,6 @@ namespace UnityEngine.Events
         [System.NonSerialized] List<UnityAction<T0>> calls;
 
         public void AddListener(UnityAction<T0> call) => (calls ??= new()).Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls?.Remove(call);
         public void Invoke(T0 arg0)
         {
             if (calls == null) return;
