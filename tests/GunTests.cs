@@ -249,6 +249,7 @@ public class GunTests
         Assert.True(manned.m_glow.enabled);
         Assert.Equal(2.5f, manned.m_glow.intensity);
         Assert.Equal(320f, fill.sizeDelta.x);
+        Assert.Equal(new Color(0.95f, 0.15f, 0.1f, 1f), fill.GetComponent<UnityEngine.UI.Image>().color);
         player.m_attackHeld = false;
 
         World.Run(1f);

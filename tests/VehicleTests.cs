@@ -121,6 +121,7 @@ public class VehicleTests
         CapsuleCollider[] tracks = tank.GetComponentsInChildren<CapsuleCollider>();
         Assert.Equal(2, tracks.Length);
         Assert.All(tracks, t => Assert.Equal(1f, t.sharedMaterial.staticFriction));
+        Assert.All(ZNetScene.instance.GetPrefab("gw_tank").GetComponentsInChildren<CapsuleCollider>(true), t => Assert.Equal(0f, t.material.dynamicFriction));
         Assert.NotNull(Part(tank, "door_left").GetComponent<Door>());
         Assert.NotNull(Part(tank, "door_right").GetComponent<Door>());
         Assert.Equal(new Vector3(0f, 1.8f, 11f), vehicle.m_seat.position);

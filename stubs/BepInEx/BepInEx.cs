@@ -78,7 +78,7 @@ namespace BepInEx.Bootstrap
                     if (metadata == null || PluginInfos.ContainsKey(metadata.GUID)) continue;
                     PluginInfo info = new() { Metadata = metadata, Location = assembly.Location };
                     PluginInfos[metadata.GUID] = info;
-                    Console.WriteLine($"[Info   :   BepInEx] Loading [{metadata.Name} {metadata.Version}]");
+                    Console.WriteLine($"[Info   :BepInEx] Loading [{metadata.Name} {metadata.Version}]");
                     info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
                 }
         }
@@ -95,7 +95,7 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info   ", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error  ", data);
-        void Write(string level, object data) => Console.WriteLine($"[{level}:{SourceName,10}] {data}");
+        void Write(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
     }
 }
 

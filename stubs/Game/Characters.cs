@@ -211,12 +211,12 @@ public class Player : Humanoid
     {
         if (!Near(station, at))
         {
-            Message(MessageHud.MessageType.Center, "$msg_missingstation");
+            Message(MessageHud.MessageType.Center, "Requires a station");
             return false;
         }
         if (resources.Any(r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount))
         {
-            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            Message(MessageHud.MessageType.Center, "Missing requirements");
             return false;
         }
         foreach (Piece.Requirement r in resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);

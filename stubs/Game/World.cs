@@ -275,7 +275,7 @@ public class MessageHud : MonoBehaviour
 public class Localization
 {
     public static Localization instance;
-    public readonly Dictionary<string, string> m_words = new() { ["$KEY_Use"] = "E", ["$KEY_Attack"] = "Mouse0", ["$msg_inuse"] = "In use", ["$msg_missingstation"] = "Requires a station", ["$msg_missingrequirement"] = "Missing requirements" };
+    public readonly Dictionary<string, string> m_words = new() { ["$KEY_Use"] = "E", ["$KEY_Attack"] = "Mouse0", ["$msg_inuse"] = "In use" };
 
     public string Localize(string text)
     {
