@@ -359,10 +359,12 @@ public class GunTests
         World.Run(1f);
         player.m_moveDir = Vector3.zero;
         Assert.True(gun.transform.position.z < 4f, gun.transform.position + " " + player.transform.position);
+        gun.transform.rotation = Quaternion.Euler(0f, 0f, 90f);
+        World.Run(2.5f);
+        Assert.True(Vector3.Angle(gun.transform.up, Vector3.up) > 50f);
         player.Interact(handle, false, false);
         Assert.Equal("Field Gun\n[E] Pull", Plain(player.HoverText(handle)));
 
-        gun.transform.rotation = Quaternion.Euler(0f, 0f, 90f);
         World.Run(1f);
         Assert.True(Vector3.Angle(gun.transform.up, Vector3.up) > 50f);
         World.Run(2f);
