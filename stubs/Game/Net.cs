@@ -68,12 +68,10 @@ public class ZDO
     public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => Get(name, defaultValue);
-    public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
     public void Set(string name, int value) => values[(typeof(int), name)] = value;
     public void Set(string name, float value) => values[(typeof(float), name)] = value;
     public void Set(string name, bool value) => values[(typeof(bool), name)] = value;
     public void Set(string name, long value) => values[(typeof(long), name)] = value;
-    public void Set(string name, string value) => values[(typeof(string), name)] = value;
 }
 
 /// <summary>Writes and reads values in order.</summary>
@@ -96,7 +94,6 @@ public class ZPackage
 
     public byte[] GetArray() => stream.ToArray();
     public void Write(int value) => writer.Write(value);
-    public void Write(long value) => writer.Write(value);
     public void Write(float value) => writer.Write(value);
     public void Write(double value) => writer.Write(value);
     public void Write(bool value) => writer.Write(value);
