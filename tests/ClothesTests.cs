@@ -95,7 +95,7 @@ public class ClothesTests
         drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_trinket", m_itemType = ItemDrop.ItemData.ItemType.Trinket };
         GameObject attach = new("attach");
         attach.transform.SetParent(trinket.transform, false);
-        attach.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) };
+        attach.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Sprites/Default")) };
         ObjectDB.instance.m_items.Add(trinket);
         ObjectDB.instance.UpdateRegisters();
     }

@@ -159,8 +159,6 @@ namespace UnityEngine
                 "_Cutoff", "_TwoSidedNormals", "_AddRain", "_NoiseGlowEnabled", "_UseStyles", "_SnowCover"),
             new("Custom/Piece", "_Color", "_MainTex", "_BumpMap", "_BumpScale", "_MetallicTex", "_Metallic", "_MetallicAlphaGloss",
                 "_MoveableObject", "_TriplanarLocalPos", "_ValueNoise", "_ValueNoiseVertex", "_RippleDistance"),
-            new("Standard", "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_Metallic", "_MetallicGlossMap", "_BumpScale",
-                "_BumpMap", "_OcclusionMap", "_EmissionColor", "_EmissionMap"),
         }.ToDictionary(s => s.name);
 
         readonly string[] properties;
