@@ -170,10 +170,7 @@ public class FilesTests
         Character boar = Creature(new Vector3(0f, 0.9f, 36f));
         Gun manned = Man(player, gun);
         Assert.Same(manned, player.GetDoodadController());
-        player.m_lookDir = (boar.transform.position - GameCamera.instance.transform.position).normalized;
-        World.Run(0.5f);
-        Fire(player, 0.05f);
-        World.Run(0.3f);
+        Shoot(player, boar.transform.position, 0.05f);
         Assert.Equal(80f, boar.m_health);
     }
 }

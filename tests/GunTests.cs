@@ -96,15 +96,6 @@ public class GunTests
         Assert.Same(manned, player.GetDoodadController());
     }
 
-    /// <summary>Turns the barrel to the target, then fires at it.</summary>
-    static void Shoot(Player player, Vector3 target, float seconds)
-    {
-        player.m_lookDir = (target - GameCamera.instance.transform.position).normalized;
-        World.Run(0.5f);
-        Fire(player, seconds);
-        World.Run(0.3f);
-    }
-
     [Fact]
     public void FireSpendsRoundsAtTheRateAndHurtsWhatTheRulesAllow()
     {

@@ -62,6 +62,15 @@ public static class Kit
         World.Frame();
     }
 
+    /// <summary>Turns the barrel to the target, then fires at it.</summary>
+    public static void Shoot(Player player, Vector3 target, float seconds)
+    {
+        player.m_lookDir = (target - GameCamera.instance.transform.position).normalized;
+        World.Run(0.5f);
+        Fire(player, seconds);
+        World.Run(0.3f);
+    }
+
     public static GameObject Live(string name) => Frames.Live.FirstOrDefault(go => go.name == name);
 
     public static void Near(Vector3 expected, Vector3 actual) => Xunit.Assert.True(Vector3.Distance(expected, actual) < 0.001f, expected + " != " + actual);

@@ -29,10 +29,7 @@ public class SettingsTests
         Piece theirs = Thing<WearNTear>("wall", new Vector3(0f, 2f, 36f), "piece", new Vector3(2f, 4f, 0.5f)).AddComponent<Piece>();
         theirs.SetCreator(424242);
         Gun manned = Man(player, gun);
-        player.m_lookDir = (theirs.transform.position - GameCamera.instance.transform.position).normalized;
-        World.Run(0.5f);
-        Fire(player, 0.05f);
-        World.Run(0.3f);
+        Shoot(player, theirs.transform.position, 0.05f);
         Assert.Equal(1f, theirs.GetComponent<WearNTear>().GetHealthPercentage());
 
         ZPackage answer = new();

@@ -285,10 +285,7 @@ public class VehicleTests
         World.Frame();
         Gun turret = tank.GetComponentInChildren<Gun>();
         Assert.Same(turret, player.GetDoodadController());
-        player.m_lookDir = (boar.transform.position - GameCamera.instance.transform.position).normalized;
-        World.Run(0.5f);
-        Fire(player, 0.3f);
-        World.Run(0.3f);
+        Shoot(player, boar.transform.position, 0.3f);
         Assert.True(boar.m_health < 100f);
         player.StopDoodadControl();
         Object.Destroy(tank);
