@@ -265,7 +265,7 @@ namespace Gunworks
       float target = m_driving ? Mathf.Clamp(m_move.z, -1f, 1f) * m_spec.Speed() : 0f;
       // Slowing down is three times faster than speeding up. With Acceleration 2, a vehicle at 5
       // m/s and target 0 loses 6 × 0.02 = 0.12 m/s per 0.02 s step.
-      float rate = Mathf.Abs(target) > Mathf.Abs(m_speed) ? m_spec.Acceleration : m_spec.Acceleration * 3f;
+      float rate = m_speed * target >= 0f && Mathf.Abs(target) > Mathf.Abs(m_speed) ? m_spec.Acceleration : m_spec.Acceleration * 3f;
       m_speed = Mathf.MoveTowards(m_speed, target, rate * dt);
       bool steering = m_driving && Mathf.Abs(m_move.x) > 0.1f;
       // The tracks slide while there is a target, leftover speed or steering. Otherwise they grip,

@@ -199,6 +199,11 @@ public class VehicleTests
         Assert.True(vehicle.m_engine.pitch > 0.9f);
         Assert.True(rumble.volume > 0f);
         Assert.NotEqual(rest, shoe.localPosition);
+        World.Run(1.6f);
+        Assert.InRange(body.linearVelocity.z, 4.9f, 5.1f);
+        player.m_moveDir = Vector3.back;
+        World.Run(0.5f);
+        Assert.InRange(body.linearVelocity.z, 1.8f, 2.5f);
         player.m_moveDir = Vector3.zero;
         World.Run(0.4f);
         Assert.InRange(body.linearVelocity.magnitude, 0f, 0.1f);
