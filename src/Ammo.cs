@@ -47,7 +47,8 @@ internal sealed class Ammo
 
     foreach (Renderer r in item.GetComponentsInChildren<Renderer>(true))
     {
-      Object.DestroyImmediate(r.gameObject == item ? (Object)r : r.gameObject);
+      // a renderer under one already removed went with it
+      if (r) Object.DestroyImmediate(r.gameObject == item ? (Object)r : r.gameObject);
     }
 
     foreach (Collider c in item.GetComponentsInChildren<Collider>(true))

@@ -48,11 +48,12 @@ public static class Clothes
 
 	static readonly List<Entry> entries = new();
 	/// <summary>
-	/// Every texture and status effect made here is tracked so Stop can destroy them. setEffects
+	/// Every texture, worn mesh and status effect made here is tracked so Stop can destroy them. setEffects
 	/// holds one effect per set object, and straps holds each strap set under its mod-qualified
 	/// key.
 	/// </summary>
 	static readonly List<Texture2D> textures = new();
+	static readonly List<Mesh> meshes = new();
 	static readonly Dictionary<string, StrapSet> straps = new();
 	static readonly List<StatusEffect> effects = new();
 	static readonly Dictionary<ClothesSet, StatusEffect> setEffects = new();
@@ -93,6 +94,8 @@ public static class Clothes
 		// Destroy the fabrics and effects with it: the next Build makes fresh ones.
 		foreach (var t in textures) UnityEngine.Object.Destroy(t);
 		textures.Clear();
+		foreach (var m in meshes) UnityEngine.Object.Destroy(m);
+		meshes.Clear();
 		foreach (var e in effects) UnityEngine.Object.Destroy(e);
 		effects.Clear();
 		setEffects.Clear();
@@ -287,6 +290,7 @@ public static class Clothes
 			var mesh = UnityEngine.Object.Instantiate(model.mesh);
 			if (!Weigh(entry, mesh, body))
 			{
+				UnityEngine.Object.DestroyImmediate(mesh);
 				UnityEngine.Object.DestroyImmediate(prefab);
 				return null;
 			}
@@ -305,9 +309,11 @@ public static class Clothes
 			if (!string.IsNullOrEmpty(spec.Strap)
 				&& !AddStraps(entry, prefab, model, materials))
 			{
+				UnityEngine.Object.DestroyImmediate(mesh);
 				UnityEngine.Object.DestroyImmediate(prefab);
 				return null;
 			}
+			meshes.Add(mesh);
 		}
 		else
 		{
@@ -318,6 +324,7 @@ public static class Clothes
 				UnityEngine.Object.DestroyImmediate(prefab);
 				return null;
 			}
+			meshes.Add(mesh);
 			attach.AddComponent<MeshFilter>().sharedMesh = mesh;
 			attach.AddComponent<MeshRenderer>().sharedMaterials = materials;
 		}
@@ -626,6 +633,8 @@ public static class Clothes
 		// Normals get only rotation and scale and are renormalised, since scale would change their
 		// length.
 		mesh.normals = made.normals.Select(n => toJoint.MultiplyVector(n).normalized).ToArray();
+		// Tangents are made again in joint space, as Files.Mesh made them, so normal maps follow.
+		mesh.RecalculateTangents();
 		mesh.RecalculateBounds();
 		return mesh;
 	}

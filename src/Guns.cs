@@ -212,8 +212,9 @@ namespace Gunworks
         /// <summary>builds the prefab and ammo of a gun from the vanilla parts, false when the vanilla materials are missing</summary>
         static bool Ensure(Entry entry, IEnumerable<GameObject> vanilla)
         {
-            // A built prefab means the work is done, so the tinted materials are not made again.
-            if (entry.prefab != null)
+            // A built prefab means the work is done, so the tinted materials are not made again; a
+            // mounted gun has no prefab, and its looks mean the same.
+            if (entry.prefab != null || entry.gun.Mounted && entry.looks != null)
             {
                 return true;
             }
@@ -344,14 +345,6 @@ namespace Gunworks
                     continue;
                 }
 
-                // a mounted gun is not put on the hammer
-                if (entry.gun.Mounted)
-                {
-                    continue;
-                }
-
-                Piece attributes = entry.prefab.GetComponent<Piece>();
-                attributes.m_craftingStation = Station(table, entry.gun.Station);
                 // the ammo part, a second item with its own bench
                 if (entry.ammo != null && entry.ammo.Item == null
                     && entry.ammo.Ensure(db.m_items, holder.transform, entry.looks) != null
@@ -361,6 +354,14 @@ namespace Gunworks
                 }
 
                 entry.ammo?.Register(db, Station(table, entry.ammo.Spec.Station));
+                // a mounted gun is not put on the hammer
+                if (entry.gun.Mounted)
+                {
+                    continue;
+                }
+
+                Piece attributes = entry.prefab.GetComponent<Piece>();
+                attributes.m_craftingStation = Station(table, entry.gun.Station);
                 // Costs are parsed from the gun's current cost string and marked recoverable.
                 attributes.m_resources = Costs(entry.host, db, entry.gun.Cost(), entry.gun.Name, recover: true);
                 if (!table.m_pieces.Contains(entry.prefab))

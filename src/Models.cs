@@ -120,13 +120,13 @@ public static class Models
                 player.m_placementGhost.name.StartsWith(entry.spec.Prefab)) player.SetupPlacementGhost();
         }
         entries.Clear();
-        // Every texture was made by Texture for one of these materials, so it is destroyed along
-        // with it.
+        // With a graphics device every texture was made by Texture for one of these materials, so
+        // it is destroyed along with it; without one they are the iron's and stay.
         foreach (Material material in materials.Values)
         {
             foreach (string channel in new[] { "_MainTex", "_BumpMap", "_MetallicTex" })
             {
-                if (material.HasProperty(channel)) UnityEngine.Object.Destroy(material.GetTexture(channel));
+                if (material.HasProperty(channel) && SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null) UnityEngine.Object.Destroy(material.GetTexture(channel));
             }
             UnityEngine.Object.Destroy(material);
         }
@@ -416,8 +416,8 @@ public static class Models
         // Smoothing the noise tames it, and the loop is cut without a crack, by turning
         // the start into the end of the clip over the first edge.
         float raw = 0f;
-        var soft = new float[wave.Length];
-        for (int i = 0; i < wave.Length; i++)
+        var soft = new float[wave.Length + rate / 20];
+        for (int i = 0; i < soft.Length; i++)
         {
             // A one-pole low-pass: each sample moves 2% of the way from the last value toward a
             // fresh random value in [−1, 1], leaving a slow rumble.
@@ -425,12 +425,12 @@ public static class Models
             soft[i] = raw;
         }
         // The blend spans a twentieth of a second, 2205 samples, over which the opening samples
-        // fade from the matching samples of the final stretch to their own values.
+        // fade from the samples that run on past the end to their own values.
         int edge = rate / 20;
         for (int i = 0; i < edge; i++)
         {
             float step = (float)i / edge;
-            soft[i] = Mathf.Lerp(soft[wave.Length - edge + i], soft[i], step);
+            soft[i] = Mathf.Lerp(soft[wave.Length + i], soft[i], step);
         }
         float loudest = 0f;
         for (int i = 0; i < wave.Length; i++)

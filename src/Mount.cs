@@ -98,7 +98,7 @@ public class Slot : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText()
     {
         FeedSpec spec = m_feed != null ? m_feed.Spec : null;
-        if (spec == null) return "";
+        if (spec == null || m_gun == null || m_gun.Spec == null) return "";
         // Loaded rounds show as items rounded up, against a capacity of Most divided by
         // RoundsPerItem with integer division: 7 rounds at 5 per item with Most 20 show as 2 of 4.
         int items = Mathf.CeilToInt(m_feed.Loaded / (float)spec.RoundsPerItem);

@@ -110,6 +110,11 @@ namespace Gunworks
 
     private void OnAnswer(long sender, ZPackage pkg)
     {
+      if (sender != ZRoutedRpc.instance.GetServerPeerID())
+      {
+        return;
+      }
+
       foreach (Entry entry in entries)
       {
         entry.Read(pkg);

@@ -116,11 +116,14 @@ public class ClothesTests
             Resist = new[] { new HitData.DamageModPair { m_type = HitData.DamageType.Fire, m_modifier = HitData.DamageModifier.Resistant } },
         };
         ClothesSpec hood = new() { Prefab = "gw_hood", Name = "Hood", Copy = "Trinket_test", Mesh = "hood", Icon = "hoodicon", Set = set, HidesBeard = true, Baked = true };
+        Transform joint = World.Prefab("Player").GetComponent<VisEquipment>().m_helmet;
+        joint.localRotation = Quaternion.Euler(0f, 90f, 0f);
         string log = Stage.During(() =>
         {
             Clothes.Register(Wardrobe(), cape);
             Clothes.Register(Wardrobe(), hood);
         });
+        joint.localRotation = Quaternion.identity;
 
         Assert.Contains("cape: bones not in the body: NoSuchBone", log);
         GameObject item = ObjectDB.instance.GetItemPrefab("gw_cape");
@@ -157,8 +160,9 @@ public class ClothesTests
         Assert.Equal("Custom/Creature", wool.shader.name);
         Assert.Equal("wool_color", wool.mainTexture.name);
         Assert.True(wool.IsKeywordEnabled("_NORMALMAP"));
-        float lowest = onJoint.GetComponent<MeshFilter>().sharedMesh.vertices.Min(v => v.y);
-        Assert.Equal(1.7f - 1.82f, lowest, 3);
+        Mesh moved = onJoint.GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(1.7f - 1.82f, moved.vertices.Min(v => v.y), 3);
+        Near((moved.vertices[1] - moved.vertices[0]).normalized, moved.tangents[0]);
     }
 
     static ItemDrop.ItemData Carry(Player player, string prefab)

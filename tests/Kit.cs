@@ -109,8 +109,8 @@ public static class Kit
                 {
                     Vec(w, c.center + Vector3.Scale(c.size * 0.5f, new Vector3(i % 2 * 2 - 1, i / 2 % 2 * 2 - 1, i / 4 * 2 - 1)));
                     Vec(w, Vector3.up);
-                    w.Write(0f);
-                    w.Write(0f);
+                    w.Write((float)(i % 2));
+                    w.Write((float)(i / 2 % 2));
                 }
             int[] faces = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
             w.Write(part.Count() * faces.Length);

@@ -34,6 +34,8 @@ public class SettingsTests
 
         ZPackage answer = new();
         answer.Write(true);
+        ZRoutedRpc.instance.Receive(7, "gw_settings", answer);
+        Assert.False(Guns.BreakAllBuildings());
         string log = Stage.During(() => ZRoutedRpc.instance.Receive(ZNet.ServerPeer, "gw_settings", answer));
         Assert.Contains("gunworks settings from the server: BreakAllBuildings True", log);
         Assert.Contains("Field Gun on the hammer, station forge", log);

@@ -25,15 +25,14 @@ public class VehicleTests
             foreach (string map in new[] { "_color", "_normal", "_metal" }) Png(folder, "textures/" + slot + map + ".png", 8, 4);
         Png(folder, "icons/plate.png", 16, 16);
         Directory.CreateDirectory(Path.Combine(folder, "sounds"));
-        foreach (string sound in new[] { "shot", "tail" })
-            File.Copy(Path.Combine(ExampleFolder, "sounds", sound + ".wav"), Path.Combine(folder, "sounds", sound + ".wav"));
+        foreach (string file in new[] { "sounds/shot.wav", "sounds/tail.wav", "meshes/belt.bfm", "icons/belt.png" })
+            File.Copy(Path.Combine(ExampleFolder, file), Path.Combine(folder, file));
         return folder;
     }
 
     static ModelPiece Tank(string prefab, bool stopsRounds = true)
     {
         MountedGun turret = Gun(prefab + "_gun", prefab + "_g");
-        turret.Feed = null;
         turret.Fire.InfiniteAmmo = () => true;
         return new ModelPiece
         {
@@ -133,6 +132,8 @@ public class VehicleTests
         Gun turret = tank.GetComponentInChildren<Gun>();
         Assert.True(turret.enabled);
         Assert.Equal("gw_tank_gun", turret.Spec.Prefab);
+        Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item == ZNetScene.instance.GetPrefab("gw_tank_gun_belt").GetComponent<ItemDrop>());
+        Assert.Single(Frames.Live, go => go.name == "gw_tank_gun_belt");
         Assert.Equal(new Vector3(0f, 2.2f, 13.1f), turret.m_muzzle.position);
     }
 
