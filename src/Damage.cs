@@ -6,7 +6,7 @@ namespace Gunworks
 {
   internal static class Damage
   {
-    private const int AnyTier = 100;
+    internal const int AnyTier = 100;
 
     public static bool Hits(Player gunner, Collider collider)
     {

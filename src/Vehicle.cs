@@ -29,7 +29,6 @@ namespace Gunworks
     /// </summary>
     private const float TrackRadius = 1.2f;
 
-    // Member variables and properties, private member variables use m_ prefix.
     public string m_prefab;
     public Transform m_seat;
     public AudioSource m_engine;
@@ -92,26 +91,26 @@ namespace Gunworks
     {
       // Runs every frame on every client, before the seat key check.
       Sound(Time.deltaTime);
-      Player m_localPlayer = Player.m_localPlayer;
-      if (m_localPlayer == null || !ZInput.GetKeyDown(SeatKey, true)
+      Player player = Player.m_localPlayer;
+      if (player == null || !ZInput.GetKeyDown(SeatKey, true)
           || (Chat.instance != null && Chat.instance.HasFocus()))
         return;
-      IDoodadController m_doodadController = m_localPlayer.GetDoodadController();
+      IDoodadController controller = player.GetDoodadController();
       // Slot 0 is the driver's seat and slot k is gun k-1. If the player controls something else,
-      // IndexOf gives -1, so the slot becomes 0 and the next check returns. With two guns, m_count
+      // IndexOf gives -1, so the slot becomes 0 and the next check returns. With two guns, seats
       // is 3: from gun 1 (slot 2) the next slot is (2+1)%3 = 0, which is the driver's seat.
-      int m_slot = m_doodadController != this ? Array.IndexOf(m_guns, m_doodadController as Gun) + 1 : 0;
-      if (m_slot == 0 && m_doodadController != this)
+      int slot = controller != this ? Array.IndexOf(m_guns, controller as Gun) + 1 : 0;
+      if (slot == 0 && controller != this)
         return;
-      int m_count = m_guns.Length + 1;
-      int m_slot_next = (m_slot + 1) % m_count;
+      int seats = m_guns.Length + 1;
+      int next = (slot + 1) % seats;
       // Control is released before the next seat is taken. Take returns early while m_driving is
       // true, so returning to the driver's seat works only once driving has ended.
-      m_localPlayer.StopDoodadControl();
+      player.StopDoodadControl();
 
-      if (m_slot_next == 0)
-        Take(m_localPlayer);
-      else m_guns[m_slot_next - 1].Take(m_localPlayer);
+      if (next == 0)
+        Take(player);
+      else m_guns[next - 1].Take(player);
     }
 
     /// <summary>
@@ -133,18 +132,18 @@ namespace Gunworks
       // OnTake.
       get {
 
-            if (!(m_nview != null) || !m_nview.IsValid())
+            if (m_nview == null || !m_nview.IsValid())
               return 0;
             return m_nview.GetZDO().GetLong(m_driverKey, 0L);
           }
     }
     public string GetHoverText() {
-      WearNTear m_nta = GetComponent<WearNTear>();
+      WearNTear wear = GetComponent<WearNTear>();
       // WearNTear gives a fraction, so 0.734 shows as "73%". The part is left out when there is no
       // WearNTear.
-      string m_status = m_nta != null ? $", health {m_nta.GetHealthPercentage() * 100f:0}%" : "";
+      string health = wear != null ? $", health {wear.GetHealthPercentage() * 100f:0}%" : "";
       return Localization.instance.Localize(
-        $"{Name}{m_status}\n[<color=yellow><b>$KEY_Use</b></color>] Get in, then {SeatKey} for the next seat");
+        $"{Name}{health}\n[<color=yellow><b>$KEY_Use</b></color>] Get in, then {SeatKey} for the next seat");
     }
 
     /// <summary>
@@ -158,12 +157,12 @@ namespace Gunworks
       m_body = GetComponent<Rigidbody>();
       m_guns = GetComponentsInChildren<Gun>(true);
 
-      (VehicleSpec m_spec, string m_name) m_tuple = Models.FindVehicle(m_prefab);
+      (VehicleSpec spec, string name) = Models.FindVehicle(m_prefab);
 
       // Without a ZNetView, a ZDO or a spec, the component disables itself, so Update and
       // FixedUpdate do not run.
-      if (m_nview == null || m_nview.GetZDO() == null || m_tuple.m_spec == null) { enabled = false; return; }
-      m_spec = m_tuple.m_spec; Name = m_tuple.m_name;
+      if (m_nview == null || m_nview.GetZDO() == null || spec == null) { enabled = false; return; }
+      m_spec = spec; Name = name;
       m_tracks = GetComponentsInChildren<CapsuleCollider>(true);
 
       // Minimum combine with zero friction makes the tracks frictionless whatever they touch. The
@@ -305,7 +304,7 @@ namespace Gunworks
         // args[1] receives the out base height. The rut is skipped when that call fails or the
         // ground is already deep enough: with base 10 and ground 9.8, 0.2 + 0.03 = 0.23, which
         // exceeds a RutDepth of 0.2.
-        if (!(bool)BaseHeight.Invoke(heightmap, args) || (float)args[1] - height + 0.03f > m_spec.RutDepth) continue;
+        if (!(bool)BaseHeight.Invoke(heightmap, args) || (float)args[1] - height + Guns.RutStep > m_spec.RutDepth) continue;
         Vector3 point = new Vector3(centre.x, height, centre.z);
         if (PrivateArea.CheckAccess(point, 0f, false, false)) Guns.Rut(point, player);
       }
@@ -324,13 +323,13 @@ namespace Gunworks
     private void Sound(float dt)
     {
       if (dt <= 0 || m_engine == null) return;
-      Vector3 m_pill = transform.position; float m_spin = transform.eulerAngles.y;
+      Vector3 place = transform.position; float yaw = transform.eulerAngles.y;
       // Linear speed plus turning expressed as a track surface speed, both per second.
-      float m_thing = (m_pill - m_lastPlace).magnitude / dt + Mathf.Abs(Mathf.DeltaAngle(m_lastYaw, m_spin)) * Mathf.Deg2Rad * TrackRadius / dt;
-      m_lastPlace = m_pill; m_lastYaw = m_spin;
+      float measured = (place - m_lastPlace).magnitude / dt + Mathf.Abs(Mathf.DeltaAngle(m_lastYaw, yaw)) * Mathf.Deg2Rad * TrackRadius / dt;
+      m_lastPlace = place; m_lastYaw = yaw;
       // Normalised to top speed and eased at 2 per second. At Speed 10, a measured 5 m/s aims
       // m_motion at 0.5.
-      m_motion = Mathf.MoveTowards(m_motion, Mathf.Clamp01(m_thing / Mathf.Max(0.1f, m_spec.Speed())), 2 * dt);
+      m_motion = Mathf.MoveTowards(m_motion, Mathf.Clamp01(measured / Mathf.Max(0.1f, m_spec.Speed())), 2 * dt);
 
       // Based on the shared driver id, so every client hears the engine, not only the driver.
       bool aboard = Driver != 0;
@@ -362,18 +361,18 @@ namespace Gunworks
 
       // TreeBase is tried first, then TreeLog, then Destructible, each searched up the parent
       // chain.
-      Component m_component = collision.collider.GetComponentInParent<TreeBase>() ?? (Component)collision.collider.GetComponentInParent<TreeLog>() ?? collision.collider.GetComponentInParent<Destructible>();
-          if (!(m_component is IDestructible t)) return;
+      Component found = collision.collider.GetComponentInParent<TreeBase>() ?? (Component)collision.collider.GetComponentInParent<TreeLog>() ?? collision.collider.GetComponentInParent<Destructible>();
+          if (!(found is IDestructible destructible)) return;
 
-          HitData m_data = new HitData();
+          HitData hit = new HitData();
           // Large chop and blunt damage with tool tier 100, sent with no attacker.
-          m_data.m_damage.m_chop = 1000; 
-          m_data.m_damage.m_blunt = 1000; 
-          m_data.m_toolTier = 100; 
-          m_data.m_point = collision.GetContact(0).point;
-          m_data.m_dir = transform.forward;
-          m_data.m_hitCollider = collision.collider;
-          t.Damage(m_data);
+          hit.m_damage.m_chop = 1000; 
+          hit.m_damage.m_blunt = 1000; 
+          hit.m_toolTier = Damage.AnyTier; 
+          hit.m_point = collision.GetContact(0).point;
+          hit.m_dir = transform.forward;
+          hit.m_hitCollider = collision.collider;
+          destructible.Damage(hit);
     }
 
 
@@ -391,27 +390,26 @@ namespace Gunworks
     // while driven. Returns whether the collider was a rock at all.
     private bool HitRock(Collision collision)
     {
-      MineRock5 m_fissure = collision.collider.GetComponentInParent<MineRock5>();
       // The search tries MineRock5, then MineRock, then a Destructible that only a pickaxe can
       // damage.
-      IDestructible u = m_fissure ?? collision.collider.GetComponentInParent<MineRock>() as IDestructible
+      IDestructible rock = collision.collider.GetComponentInParent<MineRock5>() ?? collision.collider.GetComponentInParent<MineRock>() as IDestructible
         ?? PickaxeOnly(collision.collider.GetComponentInParent<Destructible>());
-      if (u == null) return false;
-      Player m_localPlayer = Player.m_localPlayer;
-      float m_pace = Mathf.Abs(m_speed) / Mathf.Max(0.1f, m_spec.Speed());
+      if (rock == null) return false;
+      Player player = Player.m_localPlayer;
+      float pace = Mathf.Abs(m_speed) / Mathf.Max(0.1f, m_spec.Speed());
       // Returns true even without a hit, so a rock is never treated as a tree.
-      if (!m_driving || m_localPlayer == null || m_pace < 0.1f || Time.time < m_nextRock) return true;
+      if (!m_driving || player == null || pace < 0.1f || Time.time < m_nextRock) return true;
       m_nextRock = Time.time + m_spec.RockEvery;
-      HitData m_data = new HitData();
+      HitData hit = new HitData();
       // Damage scales with pace: RockDamage 200 at half speed gives 100.
-      m_data.m_damage.m_damage = m_spec.RockDamage * Mathf.Min(1f, m_pace);
-      m_data.m_toolTier = 100;
-      m_data.m_itemWorldLevel = (byte)Game.m_worldLevel;
-      m_data.m_point = collision.GetContact(0).point;
-      m_data.m_dir = transform.forward;
-      m_data.m_hitCollider = collision.collider;
-      m_data.SetAttacker(m_localPlayer);
-      u.Damage(m_data);
+      hit.m_damage.m_damage = m_spec.RockDamage * Mathf.Min(1f, pace);
+      hit.m_toolTier = Damage.AnyTier;
+      hit.m_itemWorldLevel = (byte)Game.m_worldLevel;
+      hit.m_point = collision.GetContact(0).point;
+      hit.m_dir = transform.forward;
+      hit.m_hitCollider = collision.collider;
+      hit.SetAttacker(player);
+      rock.Damage(hit);
       return true;
     }
   }
