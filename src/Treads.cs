@@ -28,40 +28,40 @@ namespace Gunworks
 
     private void Awake()
     {
-      ZNetView m_zNetView = GetComponentInParent<ZNetView>();
-      if (m_zNetView == null || m_zNetView.GetZDO() == null) { enabled = false; return; }
-      m_body = m_zNetView.transform;
+      ZNetView view = GetComponentInParent<ZNetView>();
+      if (view == null || view.GetZDO() == null) { enabled = false; return; }
+      m_body = view.transform;
       m_shoes = new Transform[transform.childCount];
 
-      for (int offset = 0; offset < m_shoes.Length; offset++)
-        m_shoes[offset] = transform.GetChild(offset);
+      for (int i = 0; i < m_shoes.Length; i++)
+        m_shoes[i] = transform.GetChild(i);
 
       m_lastPlace = m_body.position; m_lastYaw = m_body.eulerAngles.y;
     }
 
     private void LateUpdate()
     {
-      float m_mod = transform.lossyScale.x;
+      float scale = transform.lossyScale.x;
       float dt = Time.deltaTime; if (dt <= 0)
         return;
 
-      Vector3 m_place = m_body.position;
-      float m_yaw = m_body.eulerAngles.y;
+      Vector3 place = m_body.position;
+      float yaw = m_body.eulerAngles.y;
       Vector3 dir = Vector3.ProjectOnPlane(m_body.forward, Vector3.up).normalized;
-      float m_speed = Vector3.Dot(m_place - m_lastPlace, dir) / dt;
+      float speed = Vector3.Dot(place - m_lastPlace, dir) / dt;
 
-      float m_turn = Mathf.DeltaAngle(m_lastYaw, m_yaw) * Mathf.Deg2Rad / dt;
-      m_lastPlace = m_place; m_lastYaw = m_yaw;
+      float turn = Mathf.DeltaAngle(m_lastYaw, yaw) * Mathf.Deg2Rad / dt;
+      m_lastPlace = place; m_lastYaw = yaw;
 
       // A turn speeds one side and slows the other: at 2 m/s and 0.5 rad/s, the side at 1 gets 1.5
       // and the side at -1 gets 2.5, scaled by the x scale.
-      float slip = m_speed - m_turn * m_side * m_mod;
+      float slip = speed - turn * m_side * scale;
       // negligible.
       if (Mathf.Abs(slip) < 0.01f) return;
 
       // m_run advances by slip over pitch, in reference points, and wraps into [0,
       // m_places.Length).
-      int number = m_places.Length; m_run = Mathf.Repeat(m_run + slip * dt / (m_pitch * m_mod), number);
+      int number = m_places.Length; m_run = Mathf.Repeat(m_run + slip * dt / (m_pitch * scale), number);
       int between = Mathf.FloorToInt(m_run); float along = m_run - between;
 
       for (int i = 0; i < m_shoes.Length; i++)

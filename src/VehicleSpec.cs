@@ -23,9 +23,9 @@ public sealed class VehicleSpec {
   public float RutEvery = 1f;
   public float RutDepth = 0.5f;
   /// <summary>
-  /// Each tread entry pairs a torn name with its whole counterpart.
+  /// Each tread entry pairs the mesh of a shoe with the file of the places it is laid at.
   /// </summary>
-  public List<(string torn, string whole)> Treads = new List<(string, string)>();
+  public List<(string shoe, string places)> Treads = new List<(string, string)>();
 }
 
 public sealed class MountSpec {
