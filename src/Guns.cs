@@ -145,7 +145,7 @@ namespace Gunworks
             Models.Stop();
             Clothes.Stop();
             SyncedConfig.UnregisterAll();
-            UnregisterRpc("gw_give");
+            UnregisterRpc(Ammo.GiveRpc);
             if (holder != null)
             {
                 UnityEngine.Object.Destroy(holder);
@@ -158,8 +158,8 @@ namespace Gunworks
             GameObject[] ours = { dent, rut };
             foreach (GameObject op in ours)
             {
-                TerrainOp trench = op != null ? op.GetComponent<TerrainOp>() : null;
-                removedOps |= trench != null && ObjectDB.instance != null && ObjectDB.instance.m_terrainOps.Remove(trench);
+                TerrainOp terrainOp = op != null ? op.GetComponent<TerrainOp>() : null;
+                removedOps |= terrainOp != null && ObjectDB.instance != null && ObjectDB.instance.m_terrainOps.Remove(terrainOp);
             }
             if (removedOps)
             {
@@ -234,7 +234,7 @@ namespace Gunworks
                 // Each tint is a fresh copy of "iron", for example tint "barrel" becomes a
                 // material named "<prefab> barrel", and it replaces any vanilla entry with the
                 // same key.
-                Material material = new Material(looks["iron"]);
+                Material material = new Material(looks[Looks.Iron]);
                 material.name = entry.gun.Prefab + " " + tint.Key;
                 material.color = tint.Value;
                 looks[tint.Key] = material;
@@ -267,11 +267,11 @@ namespace Gunworks
 
             // A missing cart, forge or smelter is passed to Prefab.Build as null, and the log
             // records whether the cart was found.
-            all.TryGetValue("Cart", out GameObject source);
+            all.TryGetValue("Cart", out GameObject cart);
             all.TryGetValue("forge", out GameObject forge);
             all.TryGetValue("smelter", out GameObject smelter);
-            entry.prefab = Prefab.Build(entry, holder.transform, source, forge, smelter);
-            entry.host.Log.LogInfo(entry.gun.Name + " built: " + entry.gun.Prefab + ", cart sound " + (source != null ? "found" : "missing"));
+            entry.prefab = Prefab.Build(entry, holder.transform, cart, forge, smelter);
+            entry.host.Log.LogInfo(entry.gun.Name + " built: " + entry.gun.Prefab + ", cart sound " + (cart != null ? "found" : "missing"));
             return true;
         }
 
@@ -360,16 +360,16 @@ namespace Gunworks
                     continue;
                 }
 
-                Piece attributes = entry.prefab.GetComponent<Piece>();
-                attributes.m_craftingStation = Station(table, entry.gun.Station);
+                Piece piece = entry.prefab.GetComponent<Piece>();
+                piece.m_craftingStation = Station(table, entry.gun.Station);
                 // Costs are parsed from the gun's current cost string and marked recoverable.
-                attributes.m_resources = Costs(entry.host, db, entry.gun.Cost(), entry.gun.Name, recover: true);
+                piece.m_resources = Costs(entry.host, db, entry.gun.Cost(), entry.gun.Name, recover: true);
                 if (!table.m_pieces.Contains(entry.prefab))
                 {
                     table.m_pieces.Add(entry.prefab);
                 }
 
-                entry.host.Log.LogInfo(entry.gun.Name + " on the hammer, station " + (attributes.m_craftingStation != null ? attributes.m_craftingStation.name : "none"));
+                entry.host.Log.LogInfo(entry.gun.Name + " on the hammer, station " + (piece.m_craftingStation != null ? piece.m_craftingStation.name : "none"));
             }
 
             Player player = Player.m_localPlayer;
@@ -429,8 +429,8 @@ namespace Gunworks
             // The digs are built once, and only after the holder exists.
             if (dent == null && holder != null)
             {
-                GameObject pickaxe = db.GetItemPrefab("PickaxeIron")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_spawnOnHitTerrain;
-                if (pickaxe == null)
+                GameObject pickaxeDig = db.GetItemPrefab("PickaxeIron")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_spawnOnHitTerrain;
+                if (pickaxeDig == null)
                 {
                     Log.LogWarning("the dig of the iron pickaxe was not found, the rounds make no dents and the tracks no ruts");
                     return;
@@ -438,7 +438,7 @@ namespace Gunworks
 
                 // A dent is the pickaxe dig at a quarter of the raise and power, with every radius
                 // halved.
-                dent = Dig(pickaxe, "gw_dent", settings =>
+                dent = Dig(pickaxeDig, "gw_dent", settings =>
                 {
                     settings.m_raiseDelta *= 0.25f;
                     settings.m_raisePower *= 0.25f;
@@ -448,7 +448,7 @@ namespace Gunworks
                     settings.m_paintRadius *= 0.5f;
                 });
                 // a tracked run is made of overlapping passes, each one digs a little
-                rut = Dig(pickaxe, "gw_rut", settings =>
+                rut = Dig(pickaxeDig, "gw_rut", settings =>
                 {
                     // Keeps the direction of the pickaxe's raise at a fixed depth, for example a
                     // raise of -0.5 becomes -0.03 per pass.
@@ -469,10 +469,10 @@ namespace Gunworks
             // something was added.
             foreach (GameObject op in new[] { dent, rut })
             {
-                TerrainOp trench = op != null ? op.GetComponent<TerrainOp>() : null;
-                if (trench != null && !db.m_terrainOps.Contains(trench))
+                TerrainOp terrainOp = op != null ? op.GetComponent<TerrainOp>() : null;
+                if (terrainOp != null && !db.m_terrainOps.Contains(terrainOp))
                 {
-                    db.m_terrainOps.Add(trench);
+                    db.m_terrainOps.Add(terrainOp);
                     added = true;
                 }
             }

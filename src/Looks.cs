@@ -35,7 +35,7 @@ namespace Gunworks
         /// The piece materials the copies are made from:
         /// slot - prefab - material.
         /// </summary>
-        private static readonly (string looks, string box, string material)[] Sources =
+        private static readonly (string slot, string beam, string material)[] Sources =
         {
             (Wood, "wood_beam",      "woodwall"),
             (Iron, "woodiron_beam",  "Ironbeam_mat"),
@@ -47,19 +47,19 @@ namespace Gunworks
         /// </summary>
         internal static Dictionary<string, Material> Vanilla(Dictionary<string, GameObject> byName)
         {
-            var arrow = new Dictionary<string, Material>();
-            foreach (var (looks, box, material) in Sources)
+            var materials = new Dictionary<string, Material>();
+            foreach (var (slot, beam, material) in Sources)
             {
                 // Looks through every renderer, inactive ones included, and every shared material
                 // for an exact name match, taking the first.
-                var source = byName.TryGetValue(box, out var prefab)
+                var source = byName.TryGetValue(beam, out var prefab)
                     ? prefab.GetComponentsInChildren<Renderer>(true)
                         .SelectMany(r => r.sharedMaterials)
                         .FirstOrDefault(m => m != null && m.name == material)
                     : null;
                 // This early return also skips the mixer lookup below.
                 if (source == null) return null;
-                arrow[looks] = Moveable(source, looks);
+                materials[slot] = Moveable(source, slot);
             }
 
             // The mixer group of the cart's wheel sounds.
@@ -68,7 +68,7 @@ namespace Gunworks
                 Mixer = vagon?.m_wheelLoops.FirstOrDefault(z => z != null)?
                     .GetComponent<AudioSource>()?.outputAudioMixerGroup;
 
-            return arrow;
+            return materials;
         }
 
         /// A copy of the material, set up for an object that moves.

@@ -19,8 +19,8 @@ internal static class Prefab {
       Transform holder, GameObject cart, GameObject forge, GameObject smelter) {
     MountedGun spec = entry.gun;
     CarriageSpec carriage = spec.Carriage;
-    int home = LayerMask.NameToLayer("vehicle");
-    GameObject root = new(spec.Prefab) { layer = home };
+    int vehicleLayer = LayerMask.NameToLayer("vehicle");
+    GameObject root = new(spec.Prefab) { layer = vehicleLayer };
     root.transform.SetParent(holder, false);
     root.AddComponent<ZNetView>().m_persistent = true;
     Rigidbody body = root.AddComponent<Rigidbody>();
@@ -66,12 +66,12 @@ internal static class Prefab {
     wear.m_noRoofWear = wear.m_noSupportWear = wear.m_staticPosition = false;
     wear.m_health = spec.Health;
     // If the forge is null or lacks these components, the matching effects keep their defaults.
-    Piece match = forge != null ? forge.GetComponent<Piece>() : null;
-    WearNTear fading = forge != null ? forge.GetComponent<WearNTear>() : null;
-    if (match != null) piece.m_placeEffect = match.m_placeEffect;
-    if (fading != null) {
-      wear.m_destroyedEffect = fading.m_destroyedEffect;
-      wear.m_hitEffect = fading.m_hitEffect;
+    Piece forgePiece = forge != null ? forge.GetComponent<Piece>() : null;
+    WearNTear forgeWear = forge != null ? forge.GetComponent<WearNTear>() : null;
+    if (forgePiece != null) piece.m_placeEffect = forgePiece.m_placeEffect;
+    if (forgeWear != null) {
+      wear.m_destroyedEffect = forgeWear.m_destroyedEffect;
+      wear.m_hitEffect = forgeWear.m_hitEffect;
     }
     return root;
   }
@@ -127,10 +127,10 @@ internal static class Prefab {
     ZSFX roll = borrowed != null
         ? borrowed.m_wheelLoops.FirstOrDefault(z => z != null) : null;
     if (roll != null) {
-      GameObject scratch = Object.Instantiate(roll.gameObject, root.transform, false);
+      GameObject loop = Object.Instantiate(roll.gameObject, root.transform, false);
       // The single copied loop sits midway between the wheels, at axle height and depth.
-      scratch.transform.localPosition = new Vector3(0f, carriage.Wheel.y, carriage.Wheel.z);
-      vagon.m_wheelLoops = new[] { scratch.GetComponent<ZSFX>() };
+      loop.transform.localPosition = new Vector3(0f, carriage.Wheel.y, carriage.Wheel.z);
+      vagon.m_wheelLoops = new[] { loop.GetComponent<ZSFX>() };
     } else vagon.m_wheelLoops = new ZSFX[0];
   }
 }
