@@ -168,14 +168,14 @@ public static class Clothes
 		CraftingStation? station = null;
 		// Records whether this call made any new piece, which decides whether worn hashes are
 		// reset at the end.
-		var first = false;
+		var made = false;
 		foreach (var entry in entries)
 		{
 			if (entry.item == null)
 			{
 				entry.item = Make(entry, db, look);
 				if (entry.item == null) continue;
-				first = true;
+				made = true;
 				if (ZNetScene.instance != null)
 					entry.host.AddPrefabs(ZNetScene.instance, new[] { entry.item });
 			}
@@ -209,7 +209,7 @@ public static class Clothes
 			if (!db.m_recipes.Contains(entry.recipe)) db.m_recipes.Add(entry.recipe);
 		}
 
-		if (first) Rewear();
+		if (made) Rewear();
 	}
 
 	// A piece has just been made: forget the worn hashes of our pieces, so every
@@ -620,13 +620,13 @@ public static class Clothes
 			entry.host.Log.LogError($"{entry.spec.Name}: the body has no Head bone or helmet joint");
 			return null;
 		}
-		// bone takes a point from the body's model space into the head bone's space in bind pose.
-		var bone = body.sharedMesh.bindposes[head];
+		// headBind takes a point from the body's model space into the head bone's space in bind pose.
+		var headBind = body.sharedMesh.bindposes[head];
 		// the joint's place relative to the head bone
-		var used = body.bones[head].worldToLocalMatrix * joint.localToWorldMatrix;
-		// used takes joint space to head space, so its inverse after bone takes a bind-pose point
-		// into joint space.
-		var toJoint = used.inverse * bone;
+		var jointToHead = body.bones[head].worldToLocalMatrix * joint.localToWorldMatrix;
+		// jointToHead takes joint space to head space, so its inverse after headBind takes a
+		// bind-pose point into joint space.
+		var toJoint = jointToHead.inverse * headBind;
 
 		var mesh = UnityEngine.Object.Instantiate(made);
 		mesh.vertices = made.vertices.Select(v => toJoint.MultiplyPoint3x4(v)).ToArray();
@@ -664,8 +664,8 @@ public static class Clothes
 			// Only the beard is checked, and only with a worn trinket and a loaded database.
 			if (accessory != ItemDrop.ItemData.AccessoryType.Beard
 				|| __instance.m_currentTrinketItemHash == 0 || ObjectDB.instance == null) return;
-			var hides = ObjectDB.instance.GetItemPrefab(__instance.m_currentTrinketItemHash)?.GetComponent<ItemDrop>();
-			if (hides != null && hides.m_itemData.m_shared.m_helmetHideBeard == ItemDrop.ItemData.HelmetHairType.Hidden) type = ItemDrop.ItemData.HelmetHairType.Hidden;
+			var trinket = ObjectDB.instance.GetItemPrefab(__instance.m_currentTrinketItemHash)?.GetComponent<ItemDrop>();
+			if (trinket != null && trinket.m_itemData.m_shared.m_helmetHideBeard == ItemDrop.ItemData.HelmetHairType.Hidden) type = ItemDrop.ItemData.HelmetHairType.Hidden;
 		}
 	}
 }

@@ -288,18 +288,18 @@ public static class Models
         seat.localPosition = drive.Driver;
         // The Vehicle component gets the prefab name, the driver's seat and a looping engine
         // speaker heard out to 80 units.
-        var drag = root.AddComponent<Vehicle>();
-        drag.m_prefab = entry.spec.Prefab;
-        drag.m_seat = seat;
-        drag.m_engine = Guns.Speaker(root, EngineClip(), 80f);
-        drag.m_engine.loop = true;
+        var vehicle = root.AddComponent<Vehicle>();
+        vehicle.m_prefab = entry.spec.Prefab;
+        vehicle.m_seat = seat;
+        vehicle.m_engine = Guns.Speaker(root, EngineClip(), 80f);
+        vehicle.m_engine.loop = true;
         // The rumble of the tracks is the wheel sound of the hand cart.
         ZSFX wheel = cart != null ? cart.GetComponentInChildren<Vagon>(true)?.m_wheelLoops.FirstOrDefault(z => z != null) : null;
         if (wheel != null)
         {
             GameObject rumble = UnityEngine.Object.Instantiate(wheel.gameObject, root.transform, false);
             rumble.transform.localPosition = Vector3.zero;
-            drag.m_trackSound = rumble.GetComponent<ZSFX>();
+            vehicle.m_trackSound = rumble.GetComponent<ZSFX>();
         }
         else entry.host.Log.LogWarning("the wheel sound of the cart was not found, the tracks of " + entry.spec.Name + " make no sound");
         int triangles = 0;
@@ -332,17 +332,17 @@ public static class Models
             // The muzzle lies Muzzle units along the barrel's z axis, so it follows the barrel as
             // it turns.
             muzzle.localPosition = new Vector3(0f, 0f, mount.Muzzle);
-            var port = new GameObject("seat").transform;
+            var gunSeat = new GameObject("seat").transform;
             // The seat hangs from the model, not the unit, so it keeps its placed heading while
             // the gun turns; the same transform serves as the grips.
-            port.SetParent(model, false);
-            port.SetLocalPositionAndRotation(mount.Seat, turning);
-            var gunner = unit.AddComponent<Gun>();
-            gunner.m_prefab = mount.Gun.Prefab;
-            gunner.m_barrel = barrel;
-            gunner.m_muzzle = muzzle;
-            gunner.m_seat = port;
-            gunner.m_grips = port;
+            gunSeat.SetParent(model, false);
+            gunSeat.SetLocalPositionAndRotation(mount.Seat, turning);
+            var gun = unit.AddComponent<Gun>();
+            gun.m_prefab = mount.Gun.Prefab;
+            gun.m_barrel = barrel;
+            gun.m_muzzle = muzzle;
+            gun.m_seat = gunSeat;
+            gun.m_grips = gunSeat;
             SoundSpec sounds = mount.Gun.Sounds;
             // A gun with zero voices gets no speakers at all; otherwise each voice is a separate
             // speaker playing the same shot clip out to MaxDistance, plus one more speaker for the
@@ -350,9 +350,9 @@ public static class Models
             if (sounds.Voices > 0)
             {
                 AudioClip shot = Files.Sound(entry.host, sounds.Shot);
-                gunner.m_voices = Enumerable.Range(0, sounds.Voices)
+                gun.m_voices = Enumerable.Range(0, sounds.Voices)
                     .Select(_ => Guns.Speaker(unit, shot, sounds.MaxDistance)).ToArray();
-                gunner.m_tail = Guns.Speaker(unit, Files.Sound(entry.host, sounds.Tail), sounds.MaxDistance);
+                gun.m_tail = Guns.Speaker(unit, Files.Sound(entry.host, sounds.Tail), sounds.MaxDistance);
             }
         }
         return triangles;

@@ -114,13 +114,13 @@ public sealed class StrapSet {
     path.share = new float[places];
     for (int i = 0; i + 1 < path.anchors.Length; i++) {
       int start = path.anchors[i], end = path.anchors[i + 1];
-      float bone = 0f;
-      for (int j = start; j < end; j++) bone += (path.places[j + 1] - path.places[j]).magnitude;
-      float bones = 0f;
+      float length = 0f;
+      for (int j = start; j < end; j++) length += (path.places[j + 1] - path.places[j]).magnitude;
+      float along = 0f;
       for (int j = start; j <= end; j++) {
-        if (j > start) bones += (path.places[j] - path.places[j - 1]).magnitude;
+        if (j > start) along += (path.places[j] - path.places[j - 1]).magnitude;
         path.segment[j] = i;
-        path.share[j] = bone > 0f ? bones / bone : 0f;
+        path.share[j] = length > 0f ? along / length : 0f;
       }
     }
   }
@@ -140,15 +140,15 @@ public sealed class Straps : MonoBehaviour {
   private Transform[] helpers;
 
   private void Start() {
-    VisEquipment dude = GetComponentInParent<VisEquipment>();
+    VisEquipment equipment = GetComponentInParent<VisEquipment>();
     strap = GetComponent<SkinnedMeshRenderer>();
     // The component turns itself off when the key has no strap set, there is no VisEquipment with
     // a body model above it, or it has no renderer.
-    if (!Clothes.TryStraps(key, out set) || dude == null || dude.m_bodyModel == null || strap == null) {
+    if (!Clothes.TryStraps(key, out set) || equipment == null || equipment.m_bodyModel == null || strap == null) {
       enabled = false;
       return;
     }
-    body = dude.m_bodyModel;
+    body = equipment.m_bodyModel;
     binds = body.sharedMesh.bindposes;
     bodyIndex = new int[set.bones.Length];
     for (int i = 0; i < set.bones.Length; i++)
@@ -207,9 +207,9 @@ public sealed class Straps : MonoBehaviour {
         // each path needs at least two anchors.
         Vector3 at = CatmullRom(anchorPlaces[Mathf.Max(gap - 1, 0)], anchorPlaces[gap],
             anchorPlaces[gap + 1], anchorPlaces[Mathf.Min(gap + 2, last)], t);
-        Transform mark = helpers[path.first + j];
-        mark.SetPositionAndRotation(at, Quaternion.Slerp(anchorTurns[gap], anchorTurns[gap + 1], t));
-        mark.localScale = new Vector3(scale, scale, scale);
+        Transform helper = helpers[path.first + j];
+        helper.SetPositionAndRotation(at, Quaternion.Slerp(anchorTurns[gap], anchorTurns[gap + 1], t));
+        helper.localScale = new Vector3(scale, scale, scale);
       }
     }
   }
