@@ -52,8 +52,8 @@ public static class Files
         }
 
         var boxes = new List<Box>();
-        int count2 = file.ReadInt32();
-        for (int take = 0; take < count2; take++)
+        int boxCount = file.ReadInt32();
+        for (int take = 0; take < boxCount; take++)
         {
             boxes.Add(new Box
             {
@@ -92,7 +92,7 @@ public static class Files
         return Sprite.Create(picture, new Rect(0, 0, picture.width, picture.height), new Vector2(0.5f, 0.5f));
     }
 
-    public static UnityEngine.GameObject Bundle(IModHost host, string file, string asset)
+    public static GameObject Bundle(IModHost host, string file, string asset)
     {
         string cache = host.Name + "/" + file;
         if (!bundles.TryGetValue(cache, out AssetBundle held))
@@ -102,7 +102,7 @@ public static class Files
             bundles[cache] = held;
         }
         // Only the bundle is cached, and the prefab is looked up on every call.
-        GameObject found = held.LoadAsset<UnityEngine.GameObject>(asset);
+        GameObject found = held.LoadAsset<GameObject>(asset);
         if (found == null) throw new InvalidDataException(file + " has no prefab " + asset + ", it has " + string.Join(", ", held.GetAllAssetNames()));
         return found;
     }
@@ -142,13 +142,13 @@ public static class Files
                 // The size is clamped to the bytes present, and each 16-bit sample takes two
                 // bytes.
                 int samples = System.Math.Min(size, bytes.Length - at - 8) / 2;
-                var picture = new float[samples];
+                var data = new float[samples];
                 // Dividing by 32768 maps samples into [-1, 1).
-                for (int take = 0; take < samples; take++) picture[take] = System.BitConverter.ToInt16(bytes, at + 8 + take * 2) / 32768f;
+                for (int take = 0; take < samples; take++) data[take] = System.BitConverter.ToInt16(bytes, at + 8 + take * 2) / 32768f;
                 // Length is in frames per channel. 88200 stereo samples give 44100 frames, one
                 // second at 44100 Hz.
                 AudioClip clip = AudioClip.Create(host.Name + " " + name, samples / channels, channels, rate, false);
-                clip.SetData(picture, 0);
+                clip.SetData(data, 0);
                 return clip;
             }
             // Chunks are padded to an even length, so a 17-byte chunk advances 8 + 17 + 1 = 26

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -17,7 +18,7 @@ internal sealed class Flight
     readonly float range;
     readonly Material tracer;
     readonly Material core;
-    readonly System.Collections.Generic.List<Round> rounds = new();
+    readonly List<Round> rounds = new();
 
     public Flight(Transform gun, RoundSpec spec, float range, Material tracer, Material core)
     {
@@ -45,7 +46,7 @@ internal sealed class Flight
     {
         // FindAll copies the active rounds, so Stop clearing active during the loop does not
         // change what is iterated.
-        System.Collections.Generic.List<Round> live = rounds.FindAll(r => r.active);
+        List<Round> live = rounds.FindAll(r => r.active);
         foreach (var round in live)
         {
             // The step uses the velocity from before this frame's gravity. With Speed 100 and dt
@@ -80,7 +81,7 @@ internal sealed class Flight
     bool Cast(Round round, Vector3 step, out RaycastHit found)
     {
         float distance = step.magnitude;
-        Transform trigger = round.gunner != null ? round.gunner.transform : Player.m_localPlayer?.transform;
+        Transform shooter = round.gunner != null ? round.gunner.transform : Player.m_localPlayer?.transform;
         // RaycastAll returns hits in no set order, so they are sorted below and the nearest
         // acceptable hit wins.
         var hits = Physics.RaycastAll(round.at, step / distance, distance, Gun.Mask);
@@ -90,7 +91,7 @@ internal sealed class Flight
             // The gun, the gunner (or the local player when no gunner is set), colliders that
             // Damage.Hits rejects and vehicles that do not stop rounds are flown through.
             if (hit.collider.transform.IsChildOf(gun)) continue;
-            if (trigger != null && hit.collider.transform.IsChildOf(trigger)) continue;
+            if (shooter != null && hit.collider.transform.IsChildOf(shooter)) continue;
             if (round.gunner != null && !Damage.Hits(round.gunner, hit.collider)) continue;
             if (hit.collider.GetComponentInParent<Vehicle>() is Vehicle vehicle && !vehicle.StopsRounds) continue;
             found = hit;
@@ -127,7 +128,7 @@ internal sealed class Flight
         // The core is the same streak at 45% of its length.
         round.core.SetPosition(0, round.at);
         round.core.SetPosition(1, round.at + back * shown * 0.45f);
-        ((Component)round.light).transform.position = round.at;
+        round.light.transform.position = round.at;
     }
 
     static void Stop(Round round)
@@ -140,9 +141,9 @@ internal sealed class Flight
     {
         if (round.line != null)
         {
-            ((Renderer)round.line).enabled = on;
-            ((Renderer)round.core).enabled = on;
-            ((Behaviour)round.light).enabled = on;
+            round.line.enabled = on;
+            round.core.enabled = on;
+            round.light.enabled = on;
         }
     }
 
@@ -190,14 +191,14 @@ internal sealed class Flight
         streak.startWidth = width;
         // The width tapers to zero at the tail end.
         streak.endWidth = 0f;
-        ((Renderer)streak).material = material;
+        streak.material = material;
         streak.startColor = Color.white;
         // The tail fades to transparent, the head is white.
         streak.endColor = new Color(1f, 1f, 1f, 0f);
         streak.numCapVertices = 2;
-        ((Renderer)streak).shadowCastingMode = ShadowCastingMode.Off;
-        ((Renderer)streak).receiveShadows = false;
-        ((Renderer)streak).enabled = false;
+        streak.shadowCastingMode = ShadowCastingMode.Off;
+        streak.receiveShadows = false;
+        streak.enabled = false;
         return streak;
     }
 
