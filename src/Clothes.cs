@@ -168,14 +168,14 @@ public static class Clothes
 		CraftingStation? station = null;
 		// Records whether this call made any new piece, which decides whether worn hashes are
 		// reset at the end.
-		var made = false;
+		var anyMade = false;
 		foreach (var entry in entries)
 		{
 			if (entry.item == null)
 			{
 				entry.item = Make(entry, db, look);
 				if (entry.item == null) continue;
-				made = true;
+				anyMade = true;
 				if (ZNetScene.instance != null)
 					entry.host.AddPrefabs(ZNetScene.instance, new[] { entry.item });
 			}
@@ -209,7 +209,7 @@ public static class Clothes
 			if (!db.m_recipes.Contains(entry.recipe)) db.m_recipes.Add(entry.recipe);
 		}
 
-		if (made) Rewear();
+		if (anyMade) Rewear();
 	}
 
 	// A piece has just been made: forget the worn hashes of our pieces, so every

@@ -16,7 +16,7 @@ public sealed class VehicleSpec {
   public Func<float> TurnRate = () => 12f;
   public float Acceleration = 1.2f;
   public List<(Vector3, Vector3)> Doors = new List<(Vector3, Vector3)>();
-  public List<(Vector3 place, float reach, float height)> Tracks = new List<(Vector3, float, float)>();
+  public List<(Vector3 center, float radius, float height)> Tracks = new List<(Vector3, float, float)>();
   public bool StopsRounds = true;
   public float BreakFrom = 0.6f;
   public float RockDamage = 30f, RockEvery = 0.5f;
